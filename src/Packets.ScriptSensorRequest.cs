@@ -51,8 +51,8 @@ namespace libsecondlife.Packets
                     // 4, RegionHandle 8, SearchRegions 1 = 93.
                     int length = 93;
                     // Adds one length byte plus the name, e.g. a 5-byte name gives 99. A null name
-                    // adds nothing here.
-                    if (SearchName != null) { length += 1 + SearchName.Length; }
+                    // is sent as an empty one, 94.
+                    length += 1 + (SearchName == null ? 0 : SearchName.Length);
                     return length;
                 }
             }
@@ -108,11 +108,12 @@ namespace libsecondlife.Packets
                 Buffer.BlockCopy(SearchID.GetBytes(), 0, bytes, i, 16); i += 16;
                 Buffer.BlockCopy(SearchPos.GetBytes(), 0, bytes, i, 12); i += 12;
                 Buffer.BlockCopy(SearchDir.GetBytes(), 0, bytes, i, 12); i += 12;
-                // Only logs; the next line still dereferences SearchName.
+                // Logs, then sends a null name as an empty one.
                 if (SearchName == null) { Console.WriteLine("Warning: SearchName is null, in " + this.GetType()); }
+                byte[] searchName = SearchName ?? new byte[0];
                 // Length fits in one byte because the setter caps it at 255.
-                bytes[i++] = (byte)SearchName.Length;
-                Buffer.BlockCopy(SearchName, 0, bytes, i, SearchName.Length); i += SearchName.Length;
+                bytes[i++] = (byte)searchName.Length;
+                Buffer.BlockCopy(searchName, 0, bytes, i, searchName.Length); i += searchName.Length;
                 // Little-endian write of Type, low byte first.
                 bytes[i++] = (byte)(Type % 256);
                 bytes[i++] = (byte)((Type >> 8) % 256);

@@ -97,6 +97,10 @@ public class PacketTests
     {
         ScriptSensorRequestPacket packet = new ScriptSensorRequestPacket();
         Assert.Contains("SearchName: " + Environment.NewLine, packet.ToString());
+        // A name never set goes out as an empty one.
+        int j = 0;
+        Assert.Empty(new ScriptSensorRequestPacket(packet.ToBytes(), ref j).Requester.SearchName);
+        Assert.Equal(10 + 94, j);
         ScriptSensorRequestPacket.RequesterBlock r = packet.Requester;
         r.SourceID = Id(1);
         r.SearchPos = new LLVector3 { X = 1.5f, Y = -2f, Z = 300f };
