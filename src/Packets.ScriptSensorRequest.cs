@@ -82,7 +82,7 @@ namespace libsecondlife.Packets
                     Buffer.BlockCopy(bytes, i, _searchname, 0, length); i += length;
                     // Little-endian 32-bit integer assembled byte by byte, independent of host
                     // byte order.
-                    Type = (int)(bytes[i++] + (bytes[i++] << 8) + (bytes[i++] << 16) + (bytes[i++] << 24));
+                    Type = bytes[i++] + (bytes[i++] << 8) + (bytes[i++] << 16) + (bytes[i++] << 24);
                     // Reversed in place in the source buffer on big-endian hosts so ToSingle reads
                     // the little-endian wire float.
                     if (!BitConverter.IsLittleEndian) Array.Reverse(bytes, i, 4);
@@ -91,7 +91,7 @@ namespace libsecondlife.Packets
                     Arc = BitConverter.ToSingle(bytes, i); i += 4;
                     // Little-endian 64-bit value; each byte is widened to ulong before shifting so
                     // high shifts are not truncated.
-                    RegionHandle = (ulong)(bytes[i++] + ((ulong)bytes[i++] << 8) + ((ulong)bytes[i++] << 16) + ((ulong)bytes[i++] << 24) + ((ulong)bytes[i++] << 32) + ((ulong)bytes[i++] << 40) + ((ulong)bytes[i++] << 48) + ((ulong)bytes[i++] << 56));
+                    RegionHandle = bytes[i++] + ((ulong)bytes[i++] << 8) + ((ulong)bytes[i++] << 16) + ((ulong)bytes[i++] << 24) + ((ulong)bytes[i++] << 32) + ((ulong)bytes[i++] << 40) + ((ulong)bytes[i++] << 48) + ((ulong)bytes[i++] << 56);
                     SearchRegions = bytes[i++];
 
                 }
