@@ -42,7 +42,7 @@ namespace libsecondlife.Packets
                     ObjectID.FromBytes(bytes, i); i += 16;
                     ItemID.FromBytes(bytes, i); i += 16;
                     // Any nonzero byte reads as true, so a round trip normalises it to 1.
-                    Running = (bytes[i++] != 0) ? true : false;
+                    Running = bytes[i++] != 0;
 
                 }
                 catch (Exception)

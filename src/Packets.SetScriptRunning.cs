@@ -93,7 +93,7 @@ namespace libsecondlife.Packets
                     ObjectID.FromBytes(bytes, i); i += 16;
                     ItemID.FromBytes(bytes, i); i += 16;
                     // Nonzero means running; only 0 and 1 are ever written back.
-                    Running = (bytes[i++] != 0) ? true : false;
+                    Running = bytes[i++] != 0;
 
                 }
                 catch (Exception)
